@@ -375,7 +375,7 @@ public class TascamBdmp4KBluRayDriver : IDorrorelBluRay, IDorrorelLogger, IDorro
         }
 
         var packet = BuildMagicPacket(macAddress);
-        var endpoint = new IPEndPoint(IPAddress.Broadcast, 9);
+        var endpoint = WakeOnLanEndPoint;
 
         using (var udpClient = new UdpClient())
         {
@@ -399,6 +399,8 @@ public class TascamBdmp4KBluRayDriver : IDorrorelBluRay, IDorrorelLogger, IDorro
     }
 
     public string WakeOnLanMacAddress { get; set; }
+
+    public IPEndPoint WakeOnLanEndPoint { get; set; } = new IPEndPoint(IPAddress.Broadcast, 9);
 
     private bool TryGetMacAddress(out byte[] macAddress)
     {
