@@ -130,8 +130,12 @@ public class Bdmp4KStandIn : IDisposable
     {
         SetTransport("DVHM");
         IsOn = false;
-        if (!_serial)
-            Task.Delay(200).ContinueWith(_ => CloseNetwork());
+        if (_serial)
+            return;
+        _listener.Stop();
+        var clients = _clients.ToList();
+        _clients.Clear();
+        Task.Delay(200).ContinueWith(_ => clients.ForEach(client => client.Dispose())); // a moment to shut down
     }
 
     private void Wake()
@@ -147,16 +151,6 @@ public class Bdmp4KStandIn : IDisposable
         _listener.Start();
         TcpPort = ((IPEndPoint)_listener.LocalEndpoint).Port;
         _ = Accept(_listener);
-    }
-
-    private void CloseNetwork()
-    {
-        lock (_lock)
-        {
-            _listener.Stop();
-            _clients.ForEach(client => client.Dispose());
-            _clients.Clear();
-        }
     }
 
     private async Task Accept(TcpListener listener)
@@ -228,6 +222,10 @@ public class Bdmp4KStandIn : IDisposable
     public void Dispose()
     {
         _udp.Dispose();
-        CloseNetwork();
+        lock (_lock)
+        {
+            _listener.Stop();
+            _clients.ForEach(client => client.Dispose());
+        }
     }
 }
