@@ -13,7 +13,7 @@ namespace ElviZa.Tests;
 // The driver joined as the console host joins it: the real TCP adapter over loopback, to the stand-in player.
 public abstract class DriverTestBase : IDisposable
 {
-    private const string MAC = "00:11:22:33:44:55";
+    protected const string MAC = "00:11:22:33:44:55";
     protected Bdmp4KStandIn Player;
     protected TcpCommunication Adapter;
     protected readonly ConcurrentQueue<PowerStatus> Powers = new ConcurrentQueue<PowerStatus>();
@@ -84,7 +84,7 @@ public class DriverJobTests : DriverTestBase
     [InlineData(true)] // the player answers "Normal Standby": Off, with the status cleared
     public async Task SerialConnect_AsksPower_GivesOnOrOffInStandby(bool standby)
     {
-        Player = new Bdmp4KStandIn(0, 0, "00:11:22:33:44:55", serial: true);
+        Player = new Bdmp4KStandIn(0, 0, MAC, serial: true);
         if (standby)
             Player.Answer("!7PWR00");
         var driver = Driver(Player.TcpPort, CommunicationsType.SerialPort);
