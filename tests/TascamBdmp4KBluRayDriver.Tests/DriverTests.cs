@@ -213,6 +213,35 @@ public class DriverRuleTests : DriverTestBase
         Assert.Equal(5, powerOffs);
     }
 
+    // The platform's adapter may end a connect at once when the player refuses it or can't be reached.
+    private class RefusingAdapter : IDorrorelCommunication
+    {
+        public int Connects;
+        public CommunicationsType CommunicationsType => CommunicationsType.EthernetClient;
+        public bool IsConnected => false;
+        public void Connect() => ConnectAsync();
+        public Task ConnectAsync() => Task.FromResult(Interlocked.Increment(ref Connects));
+        public void Disconnect() { }
+        public Task DisconnectAsync() => Task.CompletedTask;
+        public Task SendAsync(string message) => Task.CompletedTask;
+        public event EventHandler<DataReceivedEventArgs> DataReceived { add { } remove { } }
+        public event EventHandler<ConnectionChangedEventArgs> ConnectionChanged { add { } remove { } }
+        public event EventHandler<CommunicationStatusEventArgs> StatusChanged { add { } remove { } }
+    }
+
+    [Fact]
+    public async Task NetworkPowerOn_ConnectRefusedAtOnce_TriesOnceInEachAttemptsTime()
+    {
+        var adapter = new RefusingAdapter();
+        var driver = new TascamBdmp4KBluRayDriver(adapter) { WakeOnLanMacAddress = MAC, WakeOnLanEndPoint = new IPEndPoint(IPAddress.Loopback, 9) };
+        await Until(() => adapter.Connects == 1);
+
+        driver.PowerOn();
+
+        await Task.Delay(1000);
+        Assert.Equal((2, PowerStatus.PoweringOn), (adapter.Connects, driver.PowerStatus));
+    }
+
     [Fact]
     public async Task FarEndClosing_GivesOff()
     {

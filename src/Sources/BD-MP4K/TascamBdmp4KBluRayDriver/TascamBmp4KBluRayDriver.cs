@@ -140,11 +140,16 @@ public class TascamBdmp4KBluRayDriver : IDorrorelBluRay, IDorrorelLogger, IDorro
                     ClassLogger.Verbose("[{Device}]: Sent Wake-on-LAN packet. Attempt {Attempt}", this, attempts);
                     
                     var connectTask = _communicationDriver.ConnectAsync();
-                    if (await Task.WhenAny(connectTask, Task.Delay(10000)) != connectTask)
+                    var attemptTime = Task.Delay(10000);
+                    if (await Task.WhenAny(connectTask, attemptTime) != connectTask)
                     {
                         await _communicationDriver.DisconnectAsync();
-                        attempts++;
                     }
+                    else if (_communicationDriver.IsConnected == false)
+                    {
+                        await attemptTime;
+                    }
+                    attempts++;
                 } while (_communicationDriver.IsConnected == false && attempts < 5);
                 
                 if (_communicationDriver.IsConnected)
