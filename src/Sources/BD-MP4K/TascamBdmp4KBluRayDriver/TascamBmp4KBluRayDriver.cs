@@ -452,7 +452,7 @@ public class TascamBdmp4KBluRayDriver : IDorrorelBluRay, IDorrorelLogger, IDorro
     private readonly Func<string> _wakeOnLanMacAddressProvider;
     private event EventHandler<MessageResponse> AckFunctionReceived;
 
-    private void CommunicationDriverOnDataReceived(object f, DataReceivedEventArgs dataReceived)
+    private void CommunicationDriverOnDataReceived(object sender, DataReceivedEventArgs dataReceived)
     {
         ClassLogger.Debug("[{Device}]: Received [{MessageLength}] bytes", this, dataReceived.String.Length);
         ClassLogger.Verbose("[{Device}]: R: -->[{MessageToProcess}]", this, TextFunctions.ByteArrayToMixAscii(dataReceived.ByteArray));
@@ -620,7 +620,7 @@ public class TascamBdmp4KBluRayDriver : IDorrorelBluRay, IDorrorelLogger, IDorro
             AckFunctionReceived += OnAckFunctionReceived;
             var messageTask = getMessageTask.Task;
 
-            void OnAckFunctionReceived(object f, MessageResponse response)
+            void OnAckFunctionReceived(object sender, MessageResponse response)
             {
                 _timeOutCounter = 0;
                 ClassLogger.Verbose("[{Device}]: Received response for message {Message}. Response: {Response}", this, response.IsSuccess, response.ResponseMessage);
