@@ -380,12 +380,11 @@ public class TascamBdmp4KBluRayDriver : IDorrorelBluRay, IDorrorelLogger, IDorro
         }
 
         var packet = BuildMagicPacket(macAddress);
-        var endpoint = WakeOnLanEndPoint;
 
         using (var udpClient = new UdpClient())
         {
             udpClient.EnableBroadcast = true;
-            udpClient.Send(packet, packet.Length, endpoint);
+            udpClient.Send(packet, packet.Length, WakeOnLanEndPoint);
         }
 
         ClassLogger.Debug("[{Device}]: Wake-on-LAN packet sent", this);
